@@ -22,6 +22,6 @@ namespace TelroVo.SPChainGang.Core.Configuration
         /// The empty name together with IsDefaultCollection lets "template" entries sit directly in
         /// the section element.
         /// </summary>
-        ConfigurationProperty TemplatesProperty = new ConfigurationProperty(null, typeof(TemplateElementCollection), null, ConfigurationPropertyOptions.IsDefaultCollection);
+        ConfigurationProperty TemplatesProperty = new ConfigurationProperty("", typeof(TemplateElementCollection), null, ConfigurationPropertyOptions.IsDefaultCollection);
     }
 }

@@ -1,7 +1,6 @@
 using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using TelroVo.SPChainGang.Core.Data.ChainGangCustomService;
 using TelroVo.SPChainGang.Core.TimerJobs;
 
 namespace TelroVo.SPChainGang.Core.FeatureReceivers

@@ -6,7 +6,6 @@ using Microsoft.SharePoint.Publishing;
 using TelroVo.SPChainGang.Core.Configuration;
 using Microsoft.SharePoint.Publishing.Fields;
 using TelroVo.SPChainGang.Core.Constants;
-using TelroVo.SPChainGang.Core.Data.ChainGangCustomService;
 using TelroVo.SPChainGang.Core.Data.Entity;
 using TelroVo.SPChainGang.Core.ExtensionMethods;
 using TelroVo.SPChainGang.Core.Util;

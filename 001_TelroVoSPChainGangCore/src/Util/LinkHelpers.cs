@@ -53,7 +53,7 @@ namespace TelroVo.SPChainGang.Core.Util
         /// </summary>
         /// <param name="link"></param>
         /// <returns></returns>
-        public static string MakeRooted(string link)
+        public static string MakeRooted(this string link)
         {
             // Example: "sites/a/" becomes "/sites/a"; only one trailing slash is removed, and a
             // bare "/" becomes an empty string.

@@ -60,7 +60,7 @@ namespace TelroVo.SPChainGang.Core.Data.Entity
             AdditionalInfo = source.AdditionalInfo;
         }
 
-        public void Update()
+        public virtual void Update()
         {
             if (Dummy) return;
 

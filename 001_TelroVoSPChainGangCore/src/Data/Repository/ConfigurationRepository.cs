@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.SharePoint;
 using TelroVo.SPChainGang.Core.Configuration;
 using TelroVo.SPChainGang.Core.Constants;
-using TelroVo.SPChainGang.Core.Data.ChainGangCustomService;
 using TelroVo.SPChainGang.Core.Data.Entity;
 using TelroVo.SPChainGang.Core.ExtensionMethods;
 using TelroVo.SPChainGang.Core.Util;
