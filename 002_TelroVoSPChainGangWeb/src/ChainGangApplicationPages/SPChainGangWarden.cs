@@ -229,7 +229,7 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
 
         public void btnViewReport_Click(object sender, EventArgs e)
         {
-            SPUtility.Redirect(SPContext.Current.Web.Url + "/" + ReportsList.SelectedValue, SPRedirectFlags.Default,
+            SPUtility.Redirect(ReportsListBox.SelectedValue, SPRedirectFlags.Default,
                                HttpContext.Current);
         }
 
