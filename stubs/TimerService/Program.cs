@@ -63,13 +63,20 @@ namespace TimerService
                     Console.WriteLine("Finished {0}", job.Title);
                 }
             })).ToList();
-            foreach (var thread in threads)
+            // The next job starts once this one has reported progress (or ended, or after a second),
+            // so that it starts while the other one runs.
+            for (int i = 0; i < threads.Count; i++)
             {
-                thread.Start();
-                Thread.Sleep(1000);
+                threads[i].Start();
+                for (int waited = 0; waited < 1000 && threads[i].IsAlive && Progress(jobs[i]) == 0; waited += 50) Thread.Sleep(50);
             }
             threads.ForEach(t => t.Join());
             return failed == 0 ? 0 : 1;
+        }
+
+        private static int Progress(SPJobDefinition job)
+        {
+            return job.WebApplication.RunningJobs.Cast<SPRunningJob>().Where(r => r.JobDefinition.Id == job.Id).Select(r => r.PercentageDone).FirstOrDefault();
         }
 
         private static int DeactivateFeature(string siteUrl, Guid featureId)
