@@ -1,5 +1,6 @@
 // Stand-in for SharePoint's web front: answers every URL under a site collection with the stored
-// file's bytes (200) or 404. Central Administration (/_admin, /_controltemplates) is left to ASP.NET.
+// file's bytes (200) or 404. The web front (stubs/web/nginx.conf) hands it the site URL in the
+// X-Site-Url header; Central Administration (/_admin, /_controltemplates) is left to ASP.NET.
 using System;
 using System.Linq;
 using System.Text;
@@ -17,8 +18,9 @@ namespace Microsoft.SharePoint.StandIn
 
         private static void Serve(HttpContext context)
         {
-            var path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
-            if (path.StartsWith("/_", StringComparison.Ordinal)) return;
+            var url = context.Request.Headers["X-Site-Url"];
+            if (url == null) return;
+            var path = Uri.UnescapeDataString(url.Split('?')[0]);
             FarmStore.Open();
             var site = FarmStore.Root.Descendants("site").Select(s => s.Attr("url"))
                 .Where(u => FarmStore.IsUnder(path, new Uri(u).AbsolutePath)).OrderByDescending(u => u.Length).FirstOrDefault();
