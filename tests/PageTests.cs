@@ -137,20 +137,17 @@ namespace TelroVo.SPChainGang.Tests
         }
 
         [Fact]
-        public void ASiteWithoutTheListTemplatesFeatureShowsTheError()
+        public void ASiteWithoutTheListTemplatesFeatureShowsTheErrorAndTheChoiceIsKept()
         {
-            var original = File.ReadAllText(farm);
-            try
-            {
-                File.WriteAllText(farm, original.Replace("<feature id=\"b1496b37-046e-4a57-8c07-21f1ccb03ab4\" active=\"true\"", "<feature id=\"b1496b37-046e-4a57-8c07-21f1ccb03ab4\" active=\"false\""));
-                var html = browser.Get(Browser.Page);
-                Assert.Contains("SPChainGangListTemplates feature is not activated", html);
-                Assert.DoesNotContain(">Path links scan</option>", html);
-            }
-            finally
-            {
-                File.WriteAllText(farm, original);
-            }
+            browser.Get(Browser.Page);
+            var html = browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", "5a1e0000-0000-4000-8000-000000000002" } }, "SiteCollectionSelector");
+            Assert.Contains("SPChainGangListTemplates feature is not activated", html);
+            Assert.DoesNotContain(">Path links scan</option>", html);
+
+            Assert.Contains("SPChainGangListTemplates feature is not activated", browser.Get(Browser.Page));
+            html = browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", "5a1e0000-0000-4000-8000-000000000001" } }, "SiteCollectionSelector");
+            Assert.DoesNotContain("SPChainGangListTemplates feature is not activated", html);
+            Assert.Contains(">Path links scan</option>", html);
         }
     }
 }

@@ -198,6 +198,7 @@ namespace Microsoft.SharePoint.Administration
                 if (Server != null) E.SetAttributeValue("server", Server.Name);
                 if (Schedule != null) E.SetAttributeValue("schedule", Schedule.ToString());
                 if (LastRunTime != DateTime.MinValue) E.SetAttributeValue("lastRunTime", FarmStore.Time(LastRunTime));
+                if (IsDisabled) E.SetAttributeValue("disabled", "true");
                 foreach (DictionaryEntry p in properties)
                     E.Add(new XElement("property", new XAttribute("key", p.Key),
                         new XAttribute("type", p.Value.GetType().FullName + ", " + p.Value.GetType().Assembly.GetName().Name),

@@ -12,7 +12,7 @@
   <wssawc:ScriptLink ID="jqueryBlockUILink" runat="server" />
   <p>Site collection: <wssawc:SiteAdministrationSelector ID="SiteCollectionSelector" runat="server" /></p>
   <asp:Label ID="LabelMessage" runat="server" />
-  <asp:Label ID="LabelErrorMessage" runat="server" CssClass="error" Visible="false" />
+  <asp:Label ID="LabelErrorMessage" runat="server" CssClass="error" Visible="false" EnableViewState="false" />
   <asp:ValidationSummary ID="ValSummary" runat="server" CssClass="error" />
 
   <wssuc:InputFormSection ID="ScheduledScansSection" runat="server" Title="Scheduled scans" Visible="false">
