@@ -10,7 +10,7 @@ using Microsoft.SharePoint.StandIn;
 
 namespace Microsoft.SharePoint.Administration
 {
-    public enum SPJobLockType { None = 0, ContentDatabase = 1, Job = 2 }
+    public enum SPJobLockType { Job = 2 }
 
     public class SPPersistedObject
     {

@@ -12,7 +12,7 @@ using Microsoft.SharePoint.WebPartPages;
 
 namespace Microsoft.SharePoint
 {
-    public enum SPFileLevel { Published = 1, Draft = 2, Checkout = 255 }
+    public enum SPFileLevel { Published = 1, Draft = 2 }
 
     public class SPFolder
     {
@@ -134,7 +134,7 @@ namespace Microsoft.SharePoint
 
     public class SPFile
     {
-        public enum SPCheckOutType { Online = 0, Offline = 1, None = 2 }
+        public enum SPCheckOutType { Online = 0, None = 2 }
 
         internal readonly XElement E;
         private readonly SPWeb web;

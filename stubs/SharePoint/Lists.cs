@@ -13,12 +13,11 @@ namespace Microsoft.SharePoint
     /// <summary>Template numbers; 850 (publishing pages) has no name.</summary>
     public enum SPListTemplateType
     {
-        GenericList = 100,
         DocumentLibrary = 101,
         UserInformation = 112,
     }
 
-    public enum SPFieldType { Text = 2, Note = 3, Integer = 1, DateTime = 4, Number = 9, URL = 11 }
+    public enum SPFieldType { Integer = 1, Text = 2, Note = 3 }
 
     public enum SPFileSystemObjectType { File = 0, Folder = 1 }
 
@@ -365,7 +364,7 @@ namespace Microsoft.SharePoint
             LookupValue = parts.Length > 1 ? parts[1] : null;
         }
 
-        public int LookupId { get; private set; }
+        private int LookupId { get; set; }
         public string LookupValue { get; private set; }
         public override string ToString() { return LookupId + ";#" + LookupValue; }
     }
@@ -387,7 +386,7 @@ namespace Microsoft.SharePoint
         }
 
         public string Url { get; set; }
-        public string Description { get; set; }
+        private string Description { get; set; }
         public override string ToString() { return Description == null ? Url : Url + ", " + Description; }
     }
 }

@@ -12,7 +12,7 @@ namespace Microsoft.SharePoint
 {
     public class SPException : Exception
     {
-        public SPException(string message) : base(message) { }
+        internal SPException(string message) : base(message) { }
     }
 
     public class SPSecurableObject { }
@@ -21,8 +21,8 @@ namespace Microsoft.SharePoint
 
     public class SPUser
     {
-        public SPUser(string name) { Name = name; }
-        public string Name { get; private set; }
+        internal SPUser(string name) { Name = name; }
+        internal string Name { get; private set; }
         public SPUserToken UserToken { get { return new SPUserToken(); } }
     }
 
@@ -61,7 +61,6 @@ namespace Microsoft.SharePoint
 
         public SPSite(Guid id, SPUserToken userToken) : this(id) { }
 
-        public Guid ID { get { return E.Id(); } }
         public string Url { get { return E.Attr("url"); } }
         public SPWeb RootWeb { get { return new SPWeb(this, E.Element("web")); } }
         public SPUser SystemAccount { get { return new SPUser("SHAREPOINT\\system"); } }

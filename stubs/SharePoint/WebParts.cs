@@ -114,7 +114,7 @@ namespace Microsoft.SharePoint.Publishing
 {
     public class SummaryLink
     {
-        public string Title { get; set; }
+        internal string Title { get; set; }
         public string LinkUrl { get; set; }
     }
 
