@@ -32,7 +32,7 @@ namespace Microsoft.SharePoint
 
         internal SPList List
         {
-            get { return web.AllLists().Where(l => FarmStore.IsUnder(Url, l.RootUrl)).OrderByDescending(l => l.RootUrl.Length).FirstOrDefault(); }
+            get { return web.ListAt(Url); }
         }
 
         public SPFileCollection Files

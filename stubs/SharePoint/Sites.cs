@@ -143,6 +143,12 @@ namespace Microsoft.SharePoint
             return E.Elements("list").Select(l => new SPList(this, l));
         }
 
+        /// <summary>The list whose root folder holds the web-relative URL, or null.</summary>
+        internal SPList ListAt(string url)
+        {
+            return AllLists().Where(l => FarmStore.IsUnder(url, l.RootUrl)).OrderByDescending(l => l.RootUrl.Length).FirstOrDefault();
+        }
+
         /// <summary>The files of the web: loose files and the files of its libraries.</summary>
         internal IEnumerable<SPFile> AllFiles()
         {
@@ -158,8 +164,7 @@ namespace Microsoft.SharePoint
 
         public SPList GetList(string strUrl)
         {
-            var url = Relative(strUrl);
-            var list = AllLists().Where(l => FarmStore.IsUnder(url, l.RootUrl)).OrderByDescending(l => l.RootUrl.Length).FirstOrDefault();
+            var list = ListAt(Relative(strUrl));
             if (list == null) throw new FileNotFoundException("No list at " + strUrl);
             return list;
         }
