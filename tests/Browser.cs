@@ -14,6 +14,12 @@ namespace TelroVo.SPChainGang.Tests
         private readonly HttpClient client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false });
         private string url;
 
+        public Browser()
+        {
+            // Without a browser's name ASP.NET renders no client scripts, such as the validators'.
+            client.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0");
+        }
+
         public HttpResponseMessage Response { get; private set; }
         public string Html { get; private set; }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -78,6 +79,15 @@ namespace TelroVo.SPChainGang.Tests
             Assert.Contains("Enter a title for the scan.", SaveNewScan(string.Empty, "4"));
             Assert.Contains("out of range", SaveNewScan("Refused scan", "25"));
             Assert.Null(Job("Refused scan"));
+
+            // The form's and the validators' scripts, without which a browser neither validates nor posts.
+            var scripts = Regex.Matches(browser.Html, "<script src=\"([^\"]+)\"").Cast<Match>().Select(m => "http://localhost:8080" + WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+            Assert.NotEmpty(scripts);
+            foreach (var script in scripts)
+            {
+                browser.Get(script);
+                Assert.Equal(HttpStatusCode.OK, browser.Response.StatusCode);
+            }
         }
 
         [Fact]
