@@ -118,9 +118,16 @@ namespace TelroVo.SPChainGang.Tests
             Support.Timer(farm, "run-due");
             Assert.NotNull(Job("Immediate Scan for Path links scan").Attribute("lastRunTime"));
 
+            Support.Timer(farm, "run", "Path links scan");
+
             var html = browser.Get(Browser.Page);
             Assert.DoesNotContain(">Immediate Scan for Path links scan</option>", html);
-            browser.Post("ReportsSection$ViewReportButton");
+            browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", "5a1e0000-0000-4000-8000-000000000002" } }, "SiteCollectionSelector");
+            html = browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", "5a1e0000-0000-4000-8000-000000000001" } }, "SiteCollectionSelector");
+            var reports = Regex.Match(html, "<select name=\"ReportsSection\\$ReportsListBox\".*?</select>", RegexOptions.Singleline).Value;
+            var urls = Regex.Matches(reports, "value=\"([^\"]*)\"").Cast<Match>().Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+            Assert.Equal(2, urls.Count);
+            browser.Post("ReportsSection$ViewReportButton", new Dictionary<string, string> { { "ReportsSection$ReportsListBox", urls[1] } });
             Assert.Equal(HttpStatusCode.Found, browser.Response.StatusCode);
             var report = browser.Response.Headers.Location;
             Assert.StartsWith("http://localhost:8080/sites/chaingang/SPChainGang Reports/Report for the scan 'Immediate Scan for Path links scan'", Uri.UnescapeDataString(report.AbsoluteUri));

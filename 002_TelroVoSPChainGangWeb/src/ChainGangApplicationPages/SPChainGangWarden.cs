@@ -229,7 +229,7 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
 
         public void btnViewReport_Click(object sender, EventArgs e)
         {
-            SPUtility.Redirect(ReportsListBox.SelectedValue, SPRedirectFlags.Default,
+            SPUtility.Redirect(Request.Form[ReportsListBox.UniqueID], SPRedirectFlags.Default,
                                HttpContext.Current);
         }
 

@@ -26,7 +26,7 @@
 
   <wssuc:InputFormSection ID="ReportsSection" runat="server" Title="Reports" Visible="false">
     <Template_InputFormControls>
-      <asp:ListBox ID="ReportsListBox" runat="server" Rows="6" />
+      <asp:ListBox ID="ReportsListBox" runat="server" EnableViewState="false" Rows="6" />
       <asp:Button ID="ViewReportButton" runat="server" Text="View report" CausesValidation="false" OnClick="btnViewReport_Click" />
       <asp:HyperLink ID="ReportsListHyperlink" runat="server" Text="All reports (SPChainGang Links)" />
     </Template_InputFormControls>
