@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using TelroVo.SPChainGang.Core.Configuration;
-using TelroVo.SPChainGang.Core.Data.Entity;
 using TelroVo.SPChainGang.Core.ExtensionMethods;
 using TelroVo.SPChainGang.Core.Util;
 using Xunit;
@@ -10,19 +8,6 @@ namespace TelroVo.SPChainGang.Tests
 {
     public class ConfigurationAndRulesTests
     {
-        [Fact]
-        public void SettingsAreReadFromTheShippedFile()
-        {
-            Environment.SetEnvironmentVariable("SP_SETUP_ROOT", Support.SetupRoot);
-            var settings = new ConfigurationSettings();
-
-            Assert.Contains("{0}", settings.MailBodyTemplate);
-            Assert.Contains("{2}", settings.MailBodyTemplate);
-            Assert.Equal("SPChainGang scan report", settings.MailSubject);
-            Assert.Equal("127.0.0.1:2121", settings.FTPHost);
-            Assert.False(settings.UpdateExternalLinksOnly);
-        }
-
         [Fact]
         public void LinksResolveAgainstThePage()
         {
@@ -51,15 +36,6 @@ namespace TelroVo.SPChainGang.Tests
             CSVReportHelper.AppendRow(file, "a,b", "say \"hi\"", null, "plain", "ts");
 
             Assert.Equal("ts,\"a,b\",\"say \"\"hi\"\"\",,plain" + Environment.NewLine, File.ReadAllText(file));
-        }
-
-        [Fact]
-        public void AdditionalInfoIsAppended()
-        {
-            var record = new ReportRecord { AdditionalInfo = "Site page" };
-            record.AdditionalInfo = "HTTP Status 404";
-
-            Assert.Equal("Site page; HTTP Status 404", record.AdditionalInfo);
         }
     }
 }

@@ -318,11 +318,6 @@ namespace Microsoft.SharePoint
         public string Title { get { return E.Attr("title") ?? InternalName; } }
         public string TypeAsString { get { return E.Attr("type"); } }
 
-        public object GetFieldValue(string value)
-        {
-            return value;
-        }
-
         private static Guid GuidFromName(string name)
         {
             var bytes = new byte[16];
@@ -345,7 +340,7 @@ namespace Microsoft.SharePoint
 
     public class SPFieldUser : SPField
     {
-        public new object GetFieldValue(string value) { return new SPFieldUserValue(null, value); }
+        public object GetFieldValue(string value) { return new SPFieldUserValue(null, value); }
     }
 
     /// <summary>"id;#value".</summary>
@@ -372,7 +367,7 @@ namespace Microsoft.SharePoint
     public class SPFieldUserValue : SPFieldLookupValue
     {
         public SPFieldUserValue(SPWeb web, string fieldValue) : base(fieldValue) { }
-        public SPUser User { get { return new SPUser(LookupValue); } }
+        public SPUser User { get { return new SPUser(); } }
     }
 
     /// <summary>"url, description".</summary>

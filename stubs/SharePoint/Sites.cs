@@ -21,8 +21,7 @@ namespace Microsoft.SharePoint
 
     public class SPUser
     {
-        internal SPUser(string name) { Name = name; }
-        internal string Name { get; private set; }
+        internal SPUser() { }
         public SPUserToken UserToken { get { return new SPUserToken(); } }
     }
 
@@ -63,7 +62,7 @@ namespace Microsoft.SharePoint
 
         public string Url { get { return E.Attr("url"); } }
         public SPWeb RootWeb { get { return new SPWeb(this, E.Element("web")); } }
-        public SPUser SystemAccount { get { return new SPUser("SHAREPOINT\\system"); } }
+        public SPUser SystemAccount { get { return new SPUser(); } }
         public SPWebApplication WebApplication { get { return new SPWebApplication(E.Parent); } }
         public SPFeatureCollection Features { get { return new SPFeatureCollection(this); } }
 

@@ -88,16 +88,12 @@ namespace Microsoft.SharePoint.WebControls
         public string Description { get; set; }
 
         [TemplateInstance(TemplateInstance.Single), PersistenceMode(PersistenceMode.InnerProperty)]
-        public ITemplate Template_Description { get; set; }
-
-        [TemplateInstance(TemplateInstance.Single), PersistenceMode(PersistenceMode.InnerProperty)]
         public ITemplate Template_InputFormControls { get; set; }
 
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
             Controls.Add(new LiteralControl("<fieldset><legend>" + HttpUtility.HtmlEncode(Title) + "</legend><p>" + HttpUtility.HtmlEncode(Description)));
-            if (Template_Description != null) Template_Description.InstantiateIn(this);
             Controls.Add(new LiteralControl("</p>"));
             if (Template_InputFormControls != null) Template_InputFormControls.InstantiateIn(this);
             Controls.Add(new LiteralControl("</fieldset>"));
