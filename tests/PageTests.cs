@@ -34,6 +34,12 @@ namespace TelroVo.SPChainGang.Tests
             Assert.Contains("SectionScheduleSettings$TxtBeginHour", browser.Html);
         }
 
+        /// <summary>Picks a site collection in the selector, as its post-back does.</summary>
+        private string ChooseSite(string siteId)
+        {
+            return browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", siteId } }, "SiteCollectionSelector");
+        }
+
         private string SaveNewScan(string title, string beginHour)
         {
             return browser.Post("Buttons$BtnEditJob", new Dictionary<string, string>
@@ -81,7 +87,7 @@ namespace TelroVo.SPChainGang.Tests
             Assert.Null(Job("Refused scan"));
 
             // The form's and the validators' scripts, without which a browser neither validates nor posts.
-            var scripts = Regex.Matches(browser.Html, "<script src=\"([^\"]+)\"").Cast<Match>().Select(m => "http://localhost:8080" + WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+            var scripts = Regex.Matches(browser.Html, "<script src=\"([^\"]+)\"").Cast<Match>().Select(m => new Uri(new Uri(Browser.Page), WebUtility.HtmlDecode(m.Groups[1].Value)).AbsoluteUri).ToList();
             Assert.NotEmpty(scripts);
             foreach (var script in scripts)
             {
@@ -122,8 +128,8 @@ namespace TelroVo.SPChainGang.Tests
 
             var html = browser.Get(Browser.Page);
             Assert.DoesNotContain(">Immediate Scan for Path links scan</option>", html);
-            browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", "5a1e0000-0000-4000-8000-000000000002" } }, "SiteCollectionSelector");
-            html = browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", "5a1e0000-0000-4000-8000-000000000001" } }, "SiteCollectionSelector");
+            ChooseSite("5a1e0000-0000-4000-8000-000000000002");
+            html = ChooseSite("5a1e0000-0000-4000-8000-000000000001");
             var reports = Regex.Match(html, "<select name=\"ReportsSection\\$ReportsListBox\".*?</select>", RegexOptions.Singleline).Value;
             var urls = Regex.Matches(reports, "value=\"([^\"]*)\"").Cast<Match>().Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
             Assert.Equal(2, urls.Count);
@@ -157,12 +163,12 @@ namespace TelroVo.SPChainGang.Tests
         public void ASiteWithoutTheListTemplatesFeatureShowsTheErrorAndTheChoiceIsKept()
         {
             browser.Get(Browser.Page);
-            var html = browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", "5a1e0000-0000-4000-8000-000000000002" } }, "SiteCollectionSelector");
+            var html = ChooseSite("5a1e0000-0000-4000-8000-000000000002");
             Assert.Contains("SPChainGangListTemplates feature is not activated", html);
             Assert.DoesNotContain(">Path links scan</option>", html);
 
             Assert.Contains("SPChainGangListTemplates feature is not activated", browser.Get(Browser.Page));
-            html = browser.Post(null, new Dictionary<string, string> { { "SiteCollectionSelector", "5a1e0000-0000-4000-8000-000000000001" } }, "SiteCollectionSelector");
+            html = ChooseSite("5a1e0000-0000-4000-8000-000000000001");
             Assert.DoesNotContain("SPChainGangListTemplates feature is not activated", html);
             Assert.Contains(">Path links scan</option>", html);
         }
