@@ -71,7 +71,7 @@ namespace TelroVo.SPChainGang.Tests
         {
             Assert.Null(Row(path.Rows, "http://localhost:8080/sites/chaingang/old/user.aspx"));
             Assert.Null(Row(path.Rows, "http://localhost:8080/sites/chaingang/old/unreadable.aspx"));
-            Assert.Contains("Unable to scan item Unreadable", Support.Log(path.Farm));
+            Assert.Contains("Unable to scan item Unreadable {draft} in list", Support.Log(path.Farm));
             Assert.NotNull(Row(path.Rows, "http://localhost:8080/sites/chaingang/old/notes.aspx"));
         }
 

@@ -6,7 +6,7 @@ namespace TelroVo.SPChainGang.Core.Configuration
     public class XmlTextConfigurationElement : ConfigurationElement
     {
         private XmlNode valueXml;
-        private static readonly XmlDocument doc = new XmlDocument();
+        private readonly XmlDocument doc = new XmlDocument();
 
         protected XmlNode ValueXml
         {

@@ -22,22 +22,19 @@ namespace TelroVo.SPChainGang.Core.FeatureReceivers
         /// <param name="properties">The feature receiver properties.</param>
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            // Disposes the SPSite that is the feature's parent.
-            using (var web = (properties.Feature.Parent as SPSite))
-            {
-                // The parent is not an SPSite when the feature has a different scope, so nothing
-                // is deleted.
-                if (web == null) return;
-               
+            // The SPSite that is the feature's parent belongs to SharePoint and is not disposed here.
+            var web = properties.Feature.Parent as SPSite;
+            // The parent is not an SPSite when the feature has a different scope, so nothing
+            // is deleted.
+            if (web == null) return;
 
-                    // Deletes every ChainGangJob in the whole web application, including jobs
-                    // created for other site collections.
-                    var jobs = web.WebApplication.JobDefinitions.Where(job => job is ChainGangJob);
-                    foreach (var jobDefinition in jobs)
-                    {
-                        jobDefinition.Delete();
-                    }
-                   
+            // Deletes every ChainGangJob in the whole web application, including jobs
+            // created for other site collections. The jobs are listed first, so that no job is
+            // deleted while the collection is being enumerated.
+            var jobs = web.WebApplication.JobDefinitions.Where(job => job is ChainGangJob).ToList();
+            foreach (var jobDefinition in jobs)
+            {
+                jobDefinition.Delete();
             }
         }
 

@@ -510,13 +510,13 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners {
         protected static bool IsAspxFile(String filename) {
             string extension = Path.GetExtension(filename) ?? string.Empty;
             // StartsWith also accepts extensions that continue after the base, such as ".aspx"
-            // followed by extra characters. The same holds for ".htm" and ".html".
-            return extension.StartsWith(".aspx");
+            // followed by extra characters. The same holds for ".htm" and ".html". Case is ignored.
+            return extension.StartsWith(".aspx", StringComparison.OrdinalIgnoreCase);
         }
 
         protected static bool IsHtmlFile(String filename) {
             string extension = Path.GetExtension(filename) ?? string.Empty;
-            return extension.StartsWith(".htm");
+            return extension.StartsWith(".htm", StringComparison.OrdinalIgnoreCase);
         }
 
         protected static bool IsPublishingPages(SPList list) {
@@ -604,7 +604,9 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners {
 
         private static void ForceCheckIn(SPFile file) {
             if (file.CheckOutType != SPFile.SPCheckOutType.None) {
-                file.UndoCheckOut();
+                // Checked in, not undone, so that the pending changes of whoever has the file
+                // checked out are kept.
+                file.CheckIn("Checked in by SPChainGang before the links were updated");
             }
         }
 
@@ -649,7 +651,7 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners {
             bool result = false;
             if (urlToCheck.Scheme == Uri.UriSchemeHttp || urlToCheck.Scheme == Uri.UriSchemeHttps) {
                 // check the global http-accessable url
-                var hwr = (HttpWebRequest)WebRequest.Create(Uri.UnescapeDataString(urlToCheck.ToString()));
+                var hwr = (HttpWebRequest)WebRequest.Create(urlToCheck);
                 if (!configuration.BrokenLinksCheckUsername.IsNullOrEmpty()) {
                     var credentials = new NetworkCredential(configuration.BrokenLinksCheckUsername,
                                                             configuration.BrokenLinksCheckPassword,
@@ -668,14 +670,16 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners {
                 HttpWebResponse hwrr = null;
                 try {
                     // Any WebException, including a 4xx or 5xx status, marks the link as broken. A
-                    // WebException that carries no response would fail on the cast here instead,
-                    // and that failure is caught by ProcessLink.
+                    // WebException that carries no response, such as a host that does not resolve
+                    // or a time-out, is reported with its message.
                     hwrr = (HttpWebResponse)hwr.GetResponse();
                     hwrr.Close();
                 }
                 catch (WebException ex) {
-                    reportRecord.AdditionalInfo = string.Format("HTTP Status {0}",
-                                                                (int)((HttpWebResponse)ex.Response).StatusCode);
+                    reportRecord.AdditionalInfo = ex.Response == null
+                                                      ? ex.Message
+                                                      : string.Format("HTTP Status {0}",
+                                                                      (int)((HttpWebResponse)ex.Response).StatusCode);
                     result = true;
                 }
                 finally {

@@ -71,8 +71,8 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners
                                 if (displayFormUrl == null)
                                 {
                                     // With no display form, the item URL is resolved against the
-                                    // site collection root.
-                                    pageUri = new Uri(siteUri, item.Url);
+                                    // item's own web, since it is relative to that web.
+                                    pageUri = new Uri(string.Format("{0}/{1}", web.Url, item.Url));
                                 }
                                 else
                                 {

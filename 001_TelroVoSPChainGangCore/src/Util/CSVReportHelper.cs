@@ -52,13 +52,13 @@ namespace TelroVo.SPChainGang.Core.Util
         }
 
         /// <summary>
-        /// Null or empty becomes an empty cell. A cell with a comma or quote is wrapped and its
-        /// quotes doubled: a"b becomes "a""b".
+        /// Null or empty becomes an empty cell. A cell with a comma, quote or line break is wrapped
+        /// and its quotes doubled: a"b becomes "a""b".
         /// </summary>
         private static string CheckCSVCell(string cellText)
         {
             if (String.IsNullOrEmpty(cellText)) return string.Empty;
-            if (cellText.Contains(CSV_SEPARATOR) || cellText.Contains(DOUBLE_QUOTES))
+            if (cellText.Contains(CSV_SEPARATOR) || cellText.Contains(DOUBLE_QUOTES) || cellText.IndexOfAny(new[] { '\r', '\n' }) >= 0)
             {
                 cellText = cellText.Replace(DOUBLE_QUOTES, CSV_DOUBLE_QUOTES);
                 cellText = DOUBLE_QUOTES + cellText + DOUBLE_QUOTES;

@@ -82,6 +82,8 @@ namespace TelroVo.SPChainGang.Core.Util
                     }
                 }
             }
+            // The response ends the STOR request; a failed upload throws a WebException here.
+            using (ftpReq.GetResponse()) { }
             // Returns the directory URL rather than the file URL.
             ftpOpFilepath = "ftp://" + ftpHost + ftpfilepath.Replace(Path.GetFileName(ftpfilepath), ("")); //Get Dynamic File Path
 

@@ -26,17 +26,14 @@ namespace TelroVo.SPChainGang.Core.Util
             // One constructor delegate is cached per pair of target type and argument type.
             string key = string.Format("{0}_{1}", type.FullName, typeof(TArgs).FullName);
 
-            // The delegate is built outside the lock, so two threads may both build one; only the
-            // first is stored, and each caller uses the one it built.
-            if (!cachedDelegates.TryGetValue(key, out compiled))
+            // The cache is read and written under the lock, since the timer runs jobs on several
+            // threads at once.
+            lock (lockObject)
             {
-                compiled = BuildConstructor<TArgs>(type);
-                lock (lockObject)
+                if (!cachedDelegates.TryGetValue(key, out compiled))
                 {
-                    if (!cachedDelegates.ContainsKey(key))
-                    {
-                        cachedDelegates.Add(key, compiled);
-                    }
+                    compiled = BuildConstructor<TArgs>(type);
+                    cachedDelegates.Add(key, compiled);
                 }
             }
 

@@ -24,9 +24,10 @@ namespace TelroVo.SPChainGang.Core.Util
         {
             string messageToLog = string.Format("[{0}] SPChainGang exception in job {1}: {2} ({3})", DateTime.Now, jobId, message, e);
 
-            SPSecurity.RunWithElevatedPrivileges(() => PortalLog.LogString(messageToLog));
+            // The message and the exception text are not format strings, so they go in as an argument.
+            SPSecurity.RunWithElevatedPrivileges(() => PortalLog.LogString("{0}", messageToLog));
 
-            LogToFile(messageToLog);
+            LogToFile("{0}", messageToLog);
 
         }
 
