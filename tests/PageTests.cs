@@ -79,11 +79,17 @@ namespace TelroVo.SPChainGang.Tests
         }
 
         [Fact]
-        public void AnEmptyTitleOrAScheduleOutOfRangeIsRefused()
+        public void AnEmptyTitleOrAMissingOrInvalidScheduleIsRefused()
         {
+            browser.Get(Browser.Page + "?JobId=New");
+            var html = browser.Post("Buttons$BtnEditJob", new Dictionary<string, string> { { "ScanTitleSection$NewScanTitle", "Refused scan" } });
+            Assert.Contains("<li>The schedule is not valid.</li>", html);
+
             OpenNewDailyScan();
             Assert.Contains("Enter a title for the scan.", SaveNewScan(string.Empty, "4"));
             Assert.Contains("out of range", SaveNewScan("Refused scan", "25"));
+            Assert.Contains("not in a correct format", SaveNewScan("Refused scan", "four"));
+            Assert.Equal(HttpStatusCode.OK, browser.Response.StatusCode);
             Assert.Null(Job("Refused scan"));
 
             // The form's and the validators' scripts, without which a browser neither validates nor posts.

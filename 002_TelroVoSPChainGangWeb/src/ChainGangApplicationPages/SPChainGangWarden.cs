@@ -202,6 +202,7 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
 
         protected override void OnInit(EventArgs e)
         {
+            base.OnInit(e);
             if (CurrentAction != Action.ManageJobs)
             {
                 ConfigureScanMode.DataSource =
@@ -800,11 +801,12 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
         {
             try
             {
+                // With no schedule type chosen there is no schedule, and the schedule is not valid.
                 var s = ConstructSchedule();
-                SPSchedule.FromString(s.ToString());
-                args.IsValid = true;
+                if (s != null) SPSchedule.FromString(s.ToString());
+                args.IsValid = s != null;
             }
-            catch(SPException ex)
+            catch (Exception ex) when (ex is SPException || ex is FormatException || ex is OverflowException)
             {
                 args.IsValid = false;
                 ScheduleLogicValidator.Text = ex.Message;
