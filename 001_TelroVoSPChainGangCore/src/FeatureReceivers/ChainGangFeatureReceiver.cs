@@ -23,15 +23,15 @@ namespace TelroVo.SPChainGang.Core.FeatureReceivers
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
             // The SPSite that is the feature's parent belongs to SharePoint and is not disposed here.
-            var web = properties.Feature.Parent as SPSite;
+            var site = properties.Feature.Parent as SPSite;
             // The parent is not an SPSite when the feature has a different scope, so nothing
             // is deleted.
-            if (web == null) return;
+            if (site == null) return;
 
             // Deletes every ChainGangJob in the whole web application, including jobs
             // created for other site collections. The jobs are listed first, so that no job is
             // deleted while the collection is being enumerated.
-            var jobs = web.WebApplication.JobDefinitions.Where(job => job is ChainGangJob).ToList();
+            var jobs = site.WebApplication.JobDefinitions.Where(job => job is ChainGangJob).ToList();
             foreach (var jobDefinition in jobs)
             {
                 jobDefinition.Delete();

@@ -350,8 +350,8 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners {
                                 if (urlToResource == null || !urlToResource.ToString().StartsWith(localWeb.Site.Url)) {
                                     continue;
                                 }
-                                using (var web = new SPSite(urlToResource.ToString())) {
-                                    using (SPWeb innerWeb = web.OpenWeb()) {
+                                using (var site = new SPSite(urlToResource.ToString())) {
+                                    using (SPWeb innerWeb = site.OpenWeb()) {
                                         SPFile innerFile = innerWeb.GetFile(urlToResource.ToString());
                                         if (innerFile == null) {
                                             // old, broken link to another site
@@ -651,29 +651,29 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners {
             bool result = false;
             if (urlToCheck.Scheme == Uri.UriSchemeHttp || urlToCheck.Scheme == Uri.UriSchemeHttps) {
                 // check the global http-accessable url
-                var hwr = (HttpWebRequest)WebRequest.Create(urlToCheck);
+                var request = (HttpWebRequest)WebRequest.Create(urlToCheck);
                 if (!configuration.BrokenLinksCheckUsername.IsNullOrEmpty()) {
                     var credentials = new NetworkCredential(configuration.BrokenLinksCheckUsername,
                                                             configuration.BrokenLinksCheckPassword,
                                                             configuration.BrokenLinksCheckDomain);
-                    hwr.CookieContainer = new CookieContainer();
-                    hwr.Credentials = credentials;
+                    request.CookieContainer = new CookieContainer();
+                    request.Credentials = credentials;
                     // Redirects are followed only when no credentials are configured. With
                     // credentials, a redirect response is taken as the final answer.
-                    hwr.AllowAutoRedirect = false;
+                    request.AllowAutoRedirect = false;
                 }
                 else {
                     Logger.Log(JobId,
                                "Processing in Broken Links Check mode with no impersonation for the requests (no credentials in config)");
-                    hwr.Credentials = CredentialCache.DefaultNetworkCredentials;
+                    request.Credentials = CredentialCache.DefaultNetworkCredentials;
                 }
-                HttpWebResponse hwrr = null;
+                HttpWebResponse response = null;
                 try {
                     // Any WebException, including a 4xx or 5xx status, marks the link as broken. A
                     // WebException that carries no response, such as a host that does not resolve
                     // or a time-out, is reported with its message.
-                    hwrr = (HttpWebResponse)hwr.GetResponse();
-                    hwrr.Close();
+                    response = (HttpWebResponse)request.GetResponse();
+                    response.Close();
                 }
                 catch (WebException ex) {
                     reportRecord.AdditionalInfo = ex.Response == null
@@ -683,8 +683,8 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners {
                     result = true;
                 }
                 finally {
-                    if (hwrr != null) {
-                        hwrr.Close();
+                    if (response != null) {
+                        response.Close();
                     }
                 }
             }

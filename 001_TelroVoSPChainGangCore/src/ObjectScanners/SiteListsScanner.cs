@@ -67,8 +67,8 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners
                             }
                             else
                             {
-                                SPForm displayFormUrl = list.Forms[PAGETYPE.PAGE_DISPLAYFORM];
-                                if (displayFormUrl == null)
+                                SPForm displayForm = list.Forms[PAGETYPE.PAGE_DISPLAYFORM];
+                                if (displayForm == null)
                                 {
                                     // With no display form, the item URL is resolved against the
                                     // item's own web, since it is relative to that web.
@@ -76,7 +76,7 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners
                                 }
                                 else
                                 {
-                                    pageUri = new Uri(string.Format("{0}/{1}?ID={2}", web.Url, displayFormUrl.Url, item.ID));
+                                    pageUri = new Uri(string.Format("{0}/{1}?ID={2}", web.Url, displayForm.Url, item.ID));
                                 }
 
                             }
@@ -120,8 +120,8 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners
             // left out, and only fields holding a non-empty value are processed.
             var fieldsWithValues = from field in item.Fields.Cast<SPField>()
                                    where field != null && !string.IsNullOrEmpty(field.Title)
-                                   select new {field, itemTitle = item[field.Title]} into t
-                                   where t.itemTitle != null && ! t.itemTitle.ToString().IsNullOrEmpty()
+                                   select new {field, value = item[field.Title]} into t
+                                   where t.value != null && ! t.value.ToString().IsNullOrEmpty()
                                    select t.field;
             foreach (var field in fieldsWithValues)
             {
@@ -144,10 +144,10 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners
                             break;
 
                         case "Note":
-                            var field1 = (SPFieldMultiLineText)field;
+                            var noteField = (SPFieldMultiLineText)field;
                             // Rich text notes hold HTML markup, while plain notes are processed as
                             // text.
-                            if (field1.RichText)
+                            if (noteField.RichText)
                             {
                                 changedValue = ProcessHtml(item[field.Title].ToString(), pageUri, "Note Field (RichText)");
                                 if (update && NeedUpdate(changedValue, item[field.Title].ToString()))

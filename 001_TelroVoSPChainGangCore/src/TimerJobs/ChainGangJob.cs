@@ -274,11 +274,11 @@ namespace TelroVo.SPChainGang.Core.TimerJobs
             }
         }
 
-        private string UploadReport(ScannerBase scaner, SPSite targetSiteCollection)
+        private string UploadReport(ScannerBase scanner, SPSite targetSiteCollection)
         {
             // Stays empty if both the library upload and the FTP upload fail. In that case the
             // list item is not filled in and an empty URL is returned.
-            string urll = string.Empty;
+            string reportUrl = string.Empty;
             try
             {
                 var settings = new ConfigurationSettings();
@@ -287,8 +287,8 @@ namespace TelroVo.SPChainGang.Core.TimerJobs
                 // exists.
                 var itemAdded = list.Items.Add();
 
-                string reportName = Path.GetFileNameWithoutExtension(scaner.ReportTempFilename);
-                string reportExt = Path.GetExtension(scaner.ReportTempFilename);
+                string reportName = Path.GetFileNameWithoutExtension(scanner.ReportTempFilename);
+                string reportExt = Path.GetExtension(scanner.ReportTempFilename);
                 string reportFileName = "report" + reportExt;
                 string logFileName = Path.GetTempPath() + Logger.LOG_FILE_NAME;
 
@@ -298,13 +298,13 @@ namespace TelroVo.SPChainGang.Core.TimerJobs
                     // Each report gets its own folder, named after the temp report file name.
                     var reportFolder = reports.RootFolder.SubFolders.Add(reportName);
 
-                    var spFile = SPDocumentLibraryHelper.UploadFileToDocumetnLibrary(reportFolder, scaner.ReportTempFilename, reportFileName);
+                    var spFile = SPDocumentLibraryHelper.UploadFileToDocumentLibrary(reportFolder, scanner.ReportTempFilename, reportFileName);
 
                     // spFile.Url is relative to the site, so it is combined with the collection
                     // URL to form an absolute link.
-                    urll = SPUrlUtility.CombineUrl(targetSiteCollection.Url, spFile.Url);
+                    reportUrl = SPUrlUtility.CombineUrl(targetSiteCollection.Url, spFile.Url);
 
-                    SPDocumentLibraryHelper.UploadFileToDocumetnLibrary(reportFolder, logFileName, "log.txt");
+                    SPDocumentLibraryHelper.UploadFileToDocumentLibrary(reportFolder, logFileName, "log.txt");
                 }
                 catch (Exception ex)
                 {
@@ -313,10 +313,10 @@ namespace TelroVo.SPChainGang.Core.TimerJobs
                     // library.
                     var ftpReportName = string.Format("/SPChainGang/{0}/{1}", reportName, reportFileName);
 
-                    urll = FTPHelper.UploadToFtp(ftpReportName, scaner.ReportTempFilename, settings.FTPHost, settings.FTPUserName, settings.FTPPassword, false);
+                    reportUrl = FTPHelper.UploadToFtp(ftpReportName, scanner.ReportTempFilename, settings.FTPHost, settings.FTPUserName, settings.FTPPassword, false);
 
                     // File uploaded - remove local temp file
-                    File.Delete(scaner.ReportTempFilename);
+                    File.Delete(scanner.ReportTempFilename);
 
                     FTPHelper.UploadToFtp(
                         string.Format("/SPChainGang/{0}/{1}", reportName, "log.txt"),
@@ -325,10 +325,10 @@ namespace TelroVo.SPChainGang.Core.TimerJobs
                     File.Delete(logFileName);
                 }
 
-                if (!urll.IsNullOrEmpty())
+                if (!reportUrl.IsNullOrEmpty())
 				{
 					// Formatted as "url, description", the format a SharePoint URL field expects.
-					itemAdded["URL"] = string.Format("{0}, {1}", urll, Path.GetFileName(scaner.ReportTempFilename));
+					itemAdded["URL"] = string.Format("{0}, {1}", reportUrl, Path.GetFileName(scanner.ReportTempFilename));
 					itemAdded.Update();
 				}
             }
@@ -337,7 +337,7 @@ namespace TelroVo.SPChainGang.Core.TimerJobs
                 Logger.LogError(Id, "Unable to upload report on FTP", e);
             }
 
-			return urll;
+			return reportUrl;
         }
 
 		#region Overrides of SPJobDefinition

@@ -8,28 +8,28 @@ namespace TelroVo.SPChainGang.Core.Util
 {
     public static class SPDocumentLibraryHelper
     {
-        public static SPFile UploadFileToDocumetnLibrary(SPList list, string filenameToUpload)
+        public static SPFile UploadFileToDocumentLibrary(SPList list, string filenameToUpload)
         {
             string fileName = Path.GetFileName(filenameToUpload);
-            return UploadFileToDocumetnLibrary(list, filenameToUpload, fileName);
+            return UploadFileToDocumentLibrary(list, filenameToUpload, fileName);
         }
 
-        public static SPFile UploadFileToDocumetnLibrary(SPFolder folder, string filenameToUpload)
+        public static SPFile UploadFileToDocumentLibrary(SPFolder folder, string filenameToUpload)
         {
             string fileName = Path.GetFileName(filenameToUpload);
-            return UploadFileToDocumetnLibrary(folder, filenameToUpload, fileName);
+            return UploadFileToDocumentLibrary(folder, filenameToUpload, fileName);
         }
 
-        public static SPFile UploadFileToDocumetnLibrary(SPList list, string filenameToUpload, string fileNameInDocumentLibrary)
+        public static SPFile UploadFileToDocumentLibrary(SPList list, string filenameToUpload, string fileNameInDocumentLibrary)
         {
-            return UploadFileToDocumetnLibrary(list.RootFolder, filenameToUpload, fileNameInDocumentLibrary);
+            return UploadFileToDocumentLibrary(list.RootFolder, filenameToUpload, fileNameInDocumentLibrary);
         }
 
         /// <summary>
         /// Reads the whole local file into memory, so its size must fit in an int, then adds it to
         /// the folder, overwriting a file of the same name.
         /// </summary>
-        public static SPFile UploadFileToDocumetnLibrary(SPFolder folder, string filenameToUpload, string fileNameInDocumentLibrary)
+        public static SPFile UploadFileToDocumentLibrary(SPFolder folder, string filenameToUpload, string fileNameInDocumentLibrary)
         {
             //  Which file do you want to add to the document library?
             FileStream fileStream = System.IO.File.OpenRead(filenameToUpload);

@@ -120,14 +120,14 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
         {
             get
             {
-                var chosenScheduleTypeName = SetCurrentSheldueName();
+                var chosenScheduleTypeName = GetChosenScheduleTypeName();
                 return !string.IsNullOrEmpty(chosenScheduleTypeName)
                            ? chosenScheduleTypeName
                            : CurrentScheduleTypeName;
             }
         }
 
-        private string SetCurrentSheldueName()
+        private string GetChosenScheduleTypeName()
         {
             var chosenScheduleTypeName = string.Empty;
             if (RadioButtonSPYearlySchedule.Checked)
@@ -284,8 +284,8 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
                         var created = (DateTime)folder[SPBuiltInFieldId.Created];
                         var folderName = string.Format("{0} {1}", created.ToShortDateString(), created.ToLongTimeString());
                         
-                        var modificationDate = new SPFieldUrlValue(folder["URL"].ToString());
-                        ReportsListBox.Items.Add(new ListItem(folderName, modificationDate.Url));
+                        var reportLink = new SPFieldUrlValue(folder["URL"].ToString());
+                        ReportsListBox.Items.Add(new ListItem(folderName, reportLink.Url));
                     }
                 }
                 else
@@ -802,9 +802,9 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
             try
             {
                 // With no schedule type chosen there is no schedule, and the schedule is not valid.
-                var s = ConstructSchedule();
-                if (s != null) SPSchedule.FromString(s.ToString());
-                args.IsValid = s != null;
+                var schedule = ConstructSchedule();
+                if (schedule != null) SPSchedule.FromString(schedule.ToString());
+                args.IsValid = schedule != null;
             }
             catch (Exception ex) when (ex is SPException || ex is FormatException || ex is OverflowException)
             {

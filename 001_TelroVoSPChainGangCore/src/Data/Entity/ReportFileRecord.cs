@@ -23,10 +23,10 @@ namespace TelroVo.SPChainGang.Core.Data.Entity
         public override void Update()
         {
             // The origin page is URL-encoded before it is written into the CSV row.
-            var replacedencode = SPEncode.UrlEncodeAsUrl(OriginPage);
+            var encodedOrigin = SPEncode.UrlEncodeAsUrl(OriginPage);
             // The row is appended to CurrentFile, so CurrentFile must be set before Update is
             // called.
-            CSVReportHelper.AppendRow(CurrentFile, replacedencode, DetectedLink, ReplacedWith,AdditionalInfo);
+            CSVReportHelper.AppendRow(CurrentFile, encodedOrigin, DetectedLink, ReplacedWith,AdditionalInfo);
         }
 
 
