@@ -88,7 +88,7 @@ namespace TelroVo.SPChainGang.Core.ObjectScanners {
             : this(targetSiteCollection, configurationListId, mode, jobId) {
             // Temporary name doesn't reflect the exact name of the report file,
             // so a new file is kept for every report.
-            string reportName = string.Format("Report for the scan '{0}' started in mode '{1}' on {2}", name,
+            string reportName = string.Format(GlobalConstants.ReportFolderNamePattern, name,
                                               OperationMode.ToFriendlyString(),
                                               DateTime.Now.ToString(GlobalConstants.TimeStampPattern));
             // Characters that cannot appear in a file name, such as the ':' in the timestamp, are

@@ -2,6 +2,7 @@ using System;
 using Microsoft.Office.Server.Diagnostics;
 using Microsoft.SharePoint;
 using System.IO;
+using TelroVo.SPChainGang.Core.Constants;
 
 namespace TelroVo.SPChainGang.Core.Util
 {
@@ -12,7 +13,7 @@ namespace TelroVo.SPChainGang.Core.Util
         public static void Log(Guid jobId, String message, params object[] data)
         {
             // The message is later used as a format string, with data filling its placeholders.
-            string messageToLog = string.Format("[{0}] SPChainGang job {1}: {2}", DateTime.Now, jobId, message);
+            string messageToLog = string.Format(GlobalConstants.LogEntryTemplate, DateTime.Now, jobId, message);
 
             SPSecurity.RunWithElevatedPrivileges(() => PortalLog.LogString(messageToLog, data));
 
@@ -22,7 +23,7 @@ namespace TelroVo.SPChainGang.Core.Util
 
         public static void LogError(Guid jobId, String message, Exception e)
         {
-            string messageToLog = string.Format("[{0}] SPChainGang exception in job {1}: {2} ({3})", DateTime.Now, jobId, message, e);
+            string messageToLog = string.Format(GlobalConstants.LogExceptionTemplate, DateTime.Now, jobId, message, e);
 
             // The message and the exception text are not format strings, so they go in as an argument.
             SPSecurity.RunWithElevatedPrivileges(() => PortalLog.LogString("{0}", messageToLog));

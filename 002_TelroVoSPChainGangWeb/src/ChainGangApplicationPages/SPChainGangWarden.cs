@@ -224,7 +224,7 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
             ConfigurationListPicker.SiteCollectionId = ChosenSiteCollectionId;
             ConfigurationListPicker.ListFilter =
                 list =>
-                list.BaseTemplate == (SPListTemplateType)10101;
+                list.BaseTemplate == (SPListTemplateType)GlobalConstants.ConfigurationListTemplateId;
             ConfigurationListPicker.DataBind();
         }
 
@@ -261,20 +261,20 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
                             })
                         .Where(e => e.chainGangJob != null 
                                && e.chainGangJob.SiteCollectionId == selectedSiteCollectionId 
-                               && !e.job.Title.StartsWith(string.Format("Immediate Scan for {0}", string.Empty)))
+                               && !e.job.Title.StartsWith(string.Format(GlobalConstants.ImmediateRunJobNameTemplate, string.Empty)))
                         .Select(e => e.job);
 
                     foreach (var job in scheduledJobs)
                         SPChainGangJobs.Items.Add(new ListItem(job.Title, job.Id.ToString()));
 
-                    ReportsListHyperlink.NavigateUrl = LinkHelpers.CombineLinks(site.Url, site.RootWeb.Lists["SPChainGang Links"].DefaultViewUrl);
+                    ReportsListHyperlink.NavigateUrl = LinkHelpers.CombineLinks(site.Url, site.RootWeb.Lists[GlobalConstants.ReportsListName].DefaultViewUrl);
 
-                    var folderNamePattern = "Report for the scan '{0}' started in mode '{1}' on {2}";
+                    var folderNamePattern = GlobalConstants.ReportFolderNamePattern;
                     var indexOfDelimiter = folderNamePattern.IndexOf("{0}");
                     
                     var folderNamePatternFixedPart = folderNamePattern
                         .Substring(0, indexOfDelimiter != -1 ? indexOfDelimiter : folderNamePattern.Length);
-                    var foldersWithReports = site.RootWeb.Lists["SPChainGang Links"].Items.Cast<SPListItem>().Where(
+                    var foldersWithReports = site.RootWeb.Lists[GlobalConstants.ReportsListName].Items.Cast<SPListItem>().Where(
                         folder => folder["URL"].ToString()
                             .Contains(folderNamePatternFixedPart)).ToList();
                     foldersWithReports.Sort((folder1, folder2) => DateTime.Compare( (DateTime) folder2[SPBuiltInFieldId.Created], (DateTime) folder1[SPBuiltInFieldId.Created]));
@@ -295,7 +295,7 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
                     CreateConfigurationListHyperlink.NavigateUrl = string.Format(CreateConfigurationListHyperlink.NavigateUrl,
                                                                 site.RootWeb.Url,
                                                                 GlobalConstants.SPChainGangListTemplatesFeatureId,
-                                                                10101);
+                                                                GlobalConstants.ConfigurationListTemplateId);
                 }
             }
         }
@@ -463,7 +463,7 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
                     longOperation.Begin();
                     try
                     {
-                        CreateTimerJob(string.Format("Immediate Scan for {0}", currentJob.Title), currentJob.Server);
+                        CreateTimerJob(string.Format(GlobalConstants.ImmediateRunJobNameTemplate, currentJob.Title), currentJob.Server);
                         currentJob.Schedule = new SPOneTimeSchedule(DateTime.Now.AddSeconds(10));
                         UpdateJob();
 

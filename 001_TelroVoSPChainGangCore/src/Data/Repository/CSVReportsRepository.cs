@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.SharePoint;
+using TelroVo.SPChainGang.Core.Constants;
 using TelroVo.SPChainGang.Core.Data.Entity;
 using TelroVo.SPChainGang.Core.Util;
 
@@ -10,11 +11,11 @@ namespace TelroVo.SPChainGang.Core.Data.Repository
 {
     internal class CSVReportsRepository : RepositoryBase<ReportRecord>, IReportsRepository<string, ReportFileRecord>
     {
-        public CSVReportsRepository(SPWeb web) : base(web, "SPChainGang Links")
+        public CSVReportsRepository(SPWeb web) : base(web, GlobalConstants.ReportsListName)
         {
         }
 
-        public CSVReportsRepository(SPSite site) : base(site.RootWeb, "SPChainGang Links")
+        public CSVReportsRepository(SPSite site) : base(site.RootWeb, GlobalConstants.ReportsListName)
         {
         }
 
