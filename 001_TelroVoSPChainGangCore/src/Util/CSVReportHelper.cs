@@ -5,7 +5,6 @@ using System.Text;
 namespace TelroVo.SPChainGang.Core.Util
 {
     using TelroVo.SPChainGang.Core.Constants;
-    using System;
 
     public static class CSVReportHelper
     {

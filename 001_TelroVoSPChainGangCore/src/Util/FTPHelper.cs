@@ -41,7 +41,6 @@ namespace TelroVo.SPChainGang.Core.Util
         /// <returns>Uploading result (URL to uploaded item)</returns>
         public static string UploadToFtp(string ftpfilepath, string inputfilepath, string ftpHost, string userId, string pass, bool directoryExist)
         {
-            String ftpOpFilepath = string.Empty;
             // ftpfilepath must start with "/" so the host and path join correctly.
             String filepath = "ftp://" + ftpHost + ftpfilepath;
             FtpWebRequest ftpReq;
@@ -49,7 +48,7 @@ namespace TelroVo.SPChainGang.Core.Util
             {
                 //Create directory
                 ftpReq = (FtpWebRequest)
-                                FtpWebRequest.Create((filepath.Replace(Path.GetFileName(filepath), ("")))); //Get Directory Path
+                                FtpWebRequest.Create(filepath.Replace(Path.GetFileName(filepath), "")); //Get Directory Path
                 ftpReq.Credentials = new NetworkCredential(userId, pass);
                 ftpReq.KeepAlive = true;
                 ftpReq.UseBinary = true;
@@ -85,9 +84,7 @@ namespace TelroVo.SPChainGang.Core.Util
             // The response ends the STOR request; a failed upload throws a WebException here.
             using (ftpReq.GetResponse()) { }
             // Returns the directory URL rather than the file URL.
-            ftpOpFilepath = "ftp://" + ftpHost + ftpfilepath.Replace(Path.GetFileName(ftpfilepath), ("")); //Get Dynamic File Path
-
-            return ftpOpFilepath;
+            return "ftp://" + ftpHost + ftpfilepath.Replace(Path.GetFileName(ftpfilepath), ""); //Get Dynamic File Path
         }
     }
 }

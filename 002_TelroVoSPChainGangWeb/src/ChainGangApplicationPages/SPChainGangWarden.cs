@@ -579,15 +579,12 @@ namespace TelroVo.SPChainGang.Web.ChainGangApplicationPages
 
         private void CreateTimerJob(string name, SPServer server)
         {
-            SPSecurity.CodeToRunElevated elevatedCreateTimerJob = null;
             using (var site = new SPSite(ChosenSiteCollectionId))
             {
-                if (elevatedCreateTimerJob == null)
-                    elevatedCreateTimerJob = delegate
+                SPSecurity.RunWithElevatedPrivileges(delegate
                     {
                         currentJob = new ChainGangJob(name, site.WebApplication, server);
-                    };
-                SPSecurity.RunWithElevatedPrivileges(elevatedCreateTimerJob);
+                    });
             }
 
         }
