@@ -21,7 +21,6 @@ using TelroVo.SPChainGang.Core.Data.Entity;
 using TelroVo.SPChainGang.Core.Data.Repository;
 using TelroVo.SPChainGang.Core.ExtensionMethods;
 using TelroVo.SPChainGang.Core.Util;
-using StringExtensions = TelroVo.SPChainGang.Core.ExtensionMethods.StringExtensions;
 
 namespace TelroVo.SPChainGang.Core.ObjectScanners {
     /// <summary>

@@ -2,7 +2,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using TelroVo.SPChainGang.Core.Constants;
 using TelroVo.SPChainGang.Core.ExtensionMethods;
-using ListItemExtensions = TelroVo.SPChainGang.Core.ExtensionMethods.ListItemExtensions;
 
 namespace TelroVo.SPChainGang.Core.Data.Entity
 {
